@@ -43,8 +43,12 @@ namespace CommunicationWizard
 		{
 			Title = ConnectionWizardResources.ConnectionWizard_Title;
 
+			Pages.Add(new Page_1());
+
 			Page_2USB p2USB = new Page_2USB();
 			Pages.Add(p2USB);
+
+			Pages.Add(new Page_2LAN());
 
 			Page_3 p3 = new Page_3();
 			Pages.Add( p3 );

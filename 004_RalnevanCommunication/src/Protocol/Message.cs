@@ -403,8 +403,8 @@ namespace Ralnevan.Communication.Protocol
                     {
                         // The CRC covers only the data bytes and not the header, and it is sent as
                         // four uppercase hex digits.
-                        crc16 = new Crc16Ccitt(Crc16Ccitt.InitialCrcValue.Zeros).ComputeChecksum(data);
-                        byte[] crc16Bytes = new Crc16Ccitt(Crc16Ccitt.InitialCrcValue.Zeros).ComputeChecksumBytes(data);
+                        crc16 = new Crc16().ComputeChecksum(data);
+                        byte[] crc16Bytes = new Crc16().ComputeChecksumBytes(data);
                     }
                     frame.AddRange(Encoding.UTF8.GetBytes(System.String.Format("{0:X4}", crc16)));
 
