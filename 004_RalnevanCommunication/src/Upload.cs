@@ -169,8 +169,8 @@ namespace Ralnevan.Communication {
                 stopwatch.Stop();
             }
             // Bytes times 8 over milliseconds gives kbit/s: 10000 bytes in 40 ms gives 80000 / 40
-            // = 2000.
-            speed = speed*8/(int) stopwatch.ElapsedMilliseconds;
+            // = 2000. A transfer under 1 ms gives 0, as in Download.
+            speed = stopwatch.ElapsedMilliseconds > 0 ? speed*8/(int) stopwatch.ElapsedMilliseconds : 0;
             return speed;
         } // UploadFile
     } // Upload

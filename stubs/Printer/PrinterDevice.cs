@@ -335,7 +335,7 @@ namespace Printer
             script.Globals["fs"] = fs;
             Table errno = new Table(script);
             foreach (KeyValuePair<int, string> e in Errno)
-                errno[e.Key] = e.Value;
+                errno.Set(DynValue.NewNumber(e.Key), DynValue.NewString(e.Value));
             script.Globals["errno"] = errno;
             script.Globals["ls"] = DynValue.NewCallback((c, a) => Ls(a[0].String, a.Count > 1 && !a[1].IsNil() ? a[1].String : "", output));
             try

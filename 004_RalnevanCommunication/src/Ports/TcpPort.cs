@@ -413,7 +413,7 @@ namespace Ralnevan.Communication.Ports
 			ipAddress = string.Empty;
 			port = -1;
 
-			Match match = Regex.Match(tcpConnStr, "\\b(\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\.\\d{1,3})\\:*(\\d{1,4})*\\b", RegexOptions.IgnoreCase);
+			Match match = Regex.Match(tcpConnStr, "\\b(\\d{1,3}\\.\\d{1,3}\\.\\d{1,3}\\.\\d{1,3})\\:*(\\d{1,5})*\\b", RegexOptions.IgnoreCase);
 			if (match.Success)
 			{
 				ipAddress = match.Groups[1].Value;
