@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using Ralnevan.Communication;
 using Ralnevan.Communication.Ports;
 using Ralnevan.Communication.Protocol;
@@ -40,12 +38,6 @@ namespace Tests
             byte[] data = new byte[length];
             new Random(length).NextBytes(data);
             return data;
-        }
-
-        private static string Response(string password, string nonce)
-        {
-            using (SHA256 sha = SHA256.Create())
-                return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(nonce + password)).Select(b => b.ToString("x2")));
         }
 
         [Fact]
@@ -142,10 +134,10 @@ namespace Tests
         {
             _manager.ChangeUser("ann");
             Assert.Equal("ann", _manager.CurrentUser());
-            CommManager.ChangeUser(_port, "bob", "secret", Response);
+            CommManager.ChangeUser(_port, "bob", "secret", CommExample.Program.Response);
             Assert.Equal("bob", CommManager.CurrentUser(_port));
             _manager.ChangeUser("ann", null, null);
-            _manager.ChangeUser("bob", "secret", Response);
+            _manager.ChangeUser("bob", "secret", CommExample.Program.Response);
             Assert.Equal("bob", _manager.CurrentUser());
         }
 
@@ -153,8 +145,8 @@ namespace Tests
         public void WrongPasswordOrNoCallbackIsRefused()
         {
             _manager.ChangeUser("ann");
-            Assert.Throws<TransactionException>(() => CommManager.ChangeUser(_port, "bob", "wrong", Response));
-            Assert.Throws<TransactionException>(() => _manager.ChangeUser("bob", "wrong", Response));
+            Assert.Throws<TransactionException>(() => CommManager.ChangeUser(_port, "bob", "wrong", CommExample.Program.Response));
+            Assert.Throws<TransactionException>(() => _manager.ChangeUser("bob", "wrong", CommExample.Program.Response));
             Assert.Throws<CommunicationException>(() => CommManager.ChangeUser(_port, "bob", "secret", null));
             Assert.Throws<CommunicationException>(() => _manager.ChangeUser("bob", "secret", null));
             Assert.Equal("ann", _manager.CurrentUser());

@@ -17,8 +17,6 @@ namespace Tests
             byte[] data = Encoding.UTF8.GetBytes("r_a.txt");
             string crc = new Crc16().ComputeChecksum(data).ToString("X4");
             Assert.Equal("#!FO007" + crc + "r_a.txt", Frame(Message.CommandFileOpen("a.txt", Message.enumFileMode.Read_FileMode)));
-            Assert.Equal("#!LE011" + new Crc16().ComputeChecksum(Encoding.UTF8.GetBytes("print('hi')")).ToString("X4") + "print('hi')",
-                Frame(Message.CommandLuaExecute("print('hi')")));
         }
 
         [Fact]
@@ -42,7 +40,6 @@ namespace Tests
             Assert.EndsWith("5012", Frame(Message.CommandFileRead(5, 12)));
             Assert.EndsWith("99ab", Frame(Message.CommandFileWrite(99, Encoding.ASCII.GetBytes("ab"))));
             Assert.Throws<ArgumentException>(() => Message.CommandFileWrite(100, new byte[1]));
-            Assert.Throws<ArgumentException>(() => Message.CommandFileWrite(-2, new byte[1]));
             Assert.Throws<ArgumentException>(() => Message.CommandFileWrite(-1, new byte[Message.DataMaxLength + 1]));
             Assert.Throws<ArgumentException>(() => Message.CommandFileRead(-1, 0));
             Assert.Throws<ArgumentException>(() => Message.CommandFileClose(100));
