@@ -44,6 +44,8 @@ namespace TH2_Downloader.InstallActions
         public static extern void SetDifxLogCallback(DIFLOGCALLBACK LogCallback, IntPtr CallbackContext);
 
         private static string _DIFxLog = "";
+        // Kept here so that the delegate handed to native code is not collected while DIFxAPI calls it.
+        private static readonly DIFLOGCALLBACK _DIFxLogCallback = new DIFLOGCALLBACK(DIFLogCallbackFunc);
 
         private void InstallDriver()
         {
@@ -62,7 +64,7 @@ namespace TH2_Downloader.InstallActions
                 // Without the inf file, DIFxAPI is never called.
                 if (!File.Exists(inf)) { sb.AppendLine("The inf file was not found at '" + inf + "'"); WriteLog(asmihsPath, sb.ToString()); return; }
 
-                SetDifxLogCallback(new DIFLOGCALLBACK(DIFLogCallbackFunc), IntPtr.Zero);
+                SetDifxLogCallback(_DIFxLogCallback, IntPtr.Zero);
                 bool need_reboot = false;
                 int ret = DriverPackageInstall(inf, 0, IntPtr.Zero, out need_reboot);
 
