@@ -93,6 +93,8 @@ namespace CommunicationWizard
                 Debug.WriteLine("UpdatePrinterList:\r\nMessage: " + ex.Message + "\r\nSource: " + ex.Source + "\r\nStack trace: " + ex.StackTrace);
 
                 MessageBox.Show(this, ex.Message, ConnectionWizard.ConnectionWizardResources.Error, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                // The scan did not start: end the search here, as ScanCompleted would.
+                ClientScanner_ScanCompleted();
             }
         }
 
@@ -207,6 +209,7 @@ namespace CommunicationWizard
                 _Timeout = sett.TimeoutMS;
 
             }
+            advForm.Dispose();
 
         }
 
@@ -251,8 +254,9 @@ namespace CommunicationWizard
                 else
                 {
                     wizManager.PortType = ConnectionWizard.ConnectionWizardResources.PortType_Network;
-                    // A typed address has no known MAC, so MAC is not set on this path.
+                    // A typed address has no known MAC, so a MAC from an earlier choice is cleared.
                     wizManager.Port = txtIP.Text;
+                    wizManager.MAC = "";
                 }
             }
 
