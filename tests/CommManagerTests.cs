@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Ralnevan.Communication;
 using Ralnevan.Communication.Ports;
 using Ralnevan.Communication.Protocol;
@@ -79,6 +83,7 @@ namespace Tests
             Assert.Equal(1500, progress.Last());
             Assert.True(progress.Skip(1).Zip(progress.Skip(2), (a, b) => a <= b).All(rising => rising));
             Assert.Equal(300, new FileInfo(_printer.Local("b2.bin")).Length);
+            Assert.Equal(0, _manager.TransferFile(new CommManager.TransferParameters[0], null));
         }
 
         [Fact]
@@ -169,6 +174,11 @@ namespace Tests
             File.WriteAllBytes(Path.Combine(_printer.Local("card"), "x.bin"), new byte[1000]);
             Assert.True(_manager.IsCardInserted());
             Assert.Equal(64 * 1024 * 1024 - 1000, _manager.Free("/card"));
+            Directory.CreateDirectory(_printer.Local("usb"));
+            File.WriteAllText(Path.Combine(_printer.Local("usb"), "y.txt"), "y");
+            _manager.Format("/usb");
+            Assert.Empty(Directory.GetFileSystemEntries(_printer.Local("usb")));
+            Assert.Equal(64 * 1024 * 1024 - 1000, _manager.Free("/card"));
             _manager.Format("/card");
             Assert.Empty(Directory.GetFileSystemEntries(_printer.Local("card")));
             Assert.Equal(64 * 1024 * 1024, _manager.Free("/card"));
@@ -178,6 +188,33 @@ namespace Tests
         public void FormatWithoutCardThrowsTheDeviceError()
         {
             Assert.Equal("ENODEV", Assert.Throws<LuaCommunicationException>(() => _manager.Format("/card")).Message);
+        }
+
+        [Fact]
+        public void UnreachablePrinterGivesThePortError()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            CommManager manager = new CommManager(BasePort.CreatePort("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port));
+            listener.Stop();
+            Assert.Throws<PortCommunicationException>(() => manager.CurrentUser());
+            Assert.Throws<PortCommunicationException>(() => manager.Format("/card"));
+        }
+
+        [Fact]
+        public void PrinterClosingTheConnectionEndsTheReceiveLoop()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            IPort port = new TcpPort("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            port.Open();
+            listener.AcceptTcpClient().Close();
+            listener.Stop();
+            TimeSpan before = Process.GetCurrentProcess().TotalProcessorTime;
+            Thread.Sleep(1000);
+            TimeSpan used = Process.GetCurrentProcess().TotalProcessorTime - before;
+            port.Close();
+            Assert.True(used < TimeSpan.FromMilliseconds(500), "CPU time while idle: " + used);
         }
 
         [Fact]

@@ -17,6 +17,8 @@ namespace Tests
             byte[] data = Encoding.UTF8.GetBytes("r_a.txt");
             string crc = new Crc16().ComputeChecksum(data).ToString("X4");
             Assert.Equal("#!FO007" + crc + "r_a.txt", Frame(Message.CommandFileOpen("a.txt", Message.enumFileMode.Read_FileMode)));
+            // The CRC16/CCITT check value (reflected, initial 0).
+            Assert.Equal(0x2189, new Crc16().ComputeChecksum(Encoding.ASCII.GetBytes("123456789")));
         }
 
         [Fact]
@@ -43,6 +45,8 @@ namespace Tests
             Assert.Throws<ArgumentException>(() => Message.CommandFileWrite(-1, new byte[Message.DataMaxLength + 1]));
             Assert.Throws<ArgumentException>(() => Message.CommandFileRead(-1, 0));
             Assert.Throws<ArgumentException>(() => Message.CommandFileClose(100));
+            Assert.StartsWith("#!LE999", Frame(Message.CommandLuaExecute(new string('x', 999))));
+            Assert.Throws<ArgumentException>(() => Frame(Message.CommandLuaExecute(new string('x', 1000))));
         }
     }
 
@@ -84,6 +88,13 @@ namespace Tests
             Assert.Equal("003", t.Reply);
             Assert.Equal(Message.enumCommand.cmdFileWrite, t.ReplyCmd);
             Assert.Equal(0xABCD, t.ReplyCrc);
+        }
+
+        [Fact]
+        public void NoiseBeforeTheHeaderIsSkipped()
+        {
+            Assert.Equal("003", Run(Message.CommandFileWrite(-1, new byte[3]), "\r\n", "#!FW003ABCD003").Reply);
+            Assert.Equal(new byte[] { (byte)'a', 0, (byte)'b' }, Run(Message.CommandFileRead(-1, 3), "xx#!FR0060000003a\0b").ReplyBytes);
         }
 
         [Fact]

@@ -55,8 +55,8 @@ namespace Ralnevan.Communication
 
         public int TransferFile(IEnumerable<TransferParameters> fileBatch, ProgressCallback progressCallbackMethod, ErrorCallback errorCallback)
         {
-            int loopCounter = 1;
-            long speedSum = 1;
+            int loopCounter = 0;
+            long speedSum = 0;
             bool cancel = false;
 
             try
@@ -71,9 +71,10 @@ namespace Ralnevan.Communication
                     totalBytes += tp.Length;
 
                 // The total is sent negated to mark the start, in the same way as the per-file
-                // start signal. The cancel flag set here is not checked before the loop, so the
-                // batch begins even if the caller cancels at this point.
+                // start signal. A cancel set here stops the batch before the first file.
                 if (progressCallbackMethod != null) progressCallbackMethod(totalBytes * -1, ref cancel);    //Negative value indicates start of load
+                if (cancel)
+                    throw new ApplicationException("User break");
 
                 using (PortOpenHelper ph = new PortOpenHelper(_port))
                 {
@@ -85,10 +86,10 @@ namespace Ralnevan.Communication
                         // the batch and cleared in finally.
                         speedSum += TransferFile(file, FileProgressCallbackMethod, errorCallback);
                         _batchProgress += file.Length;
-                        // Cancel is not checked here. A cancel set in this callback is only
-                        // honoured if the next file's callback sets it again, because each file
-                        // upload starts with its own fresh flag.
+                        // A cancel set in this callback stops the batch before the next file.
                         if (progressCallbackMethod != null) progressCallbackMethod(_batchProgress, ref cancel);
+                        if (cancel)
+                            throw new ApplicationException("User break");
                         loopCounter++;
                     }
                 }
@@ -108,10 +109,9 @@ namespace Ralnevan.Communication
                 _progressCallbackMethod = null;
             }
 
-            // Average speed over the batch. speedSum starts at 1 and loopCounter at 1, so both
-            // carry one extra unit: three files at 400, 300 and 200 give (1 + 900) / 4 = 225, not
-            // 300. An empty batch returns 1.
-            return (int)(speedSum / loopCounter);
+            // Average speed over the batch: three files at 400, 300 and 200 give 900 / 3 = 300. An
+            // empty batch returns 0.
+            return (loopCounter > 0) ? (int)(speedSum / loopCounter) : 0;
         }
 
         private void FileProgressCallbackMethod(int value, ref bool cancel)
@@ -490,9 +490,7 @@ namespace Ralnevan.Communication
         {
             try
             {
-                // The Lua always formats '/card'. path only appears in the error data, because the
-                // format string has no placeholder.
-                Transaction t = new Transaction(Message.CommandLuaExecute(string.Format("a,b=fs.format('/card') print(errno[b])", path)));
+                Transaction t = new Transaction(Message.CommandLuaExecute(string.Format("a,b=fs.format('{0}') print(errno[b])", EscapeLuaString(path))));
                 t.Execute(_port);
                 if (t.Success)
                 {
@@ -505,16 +503,18 @@ namespace Ralnevan.Communication
                         throw up;
                     }
                 }
+                else
+                    throw t.Exception;
             }
             catch (LuaCommunicationException ex)
             {
-                // Only a device-reported format error reaches the caller. Other failures,
-                // including timeouts, are logged and swallowed.
                 throw ex;
             }
             catch (Exception exc)
             {
+                // Other failures, including timeouts, are logged and reach the caller too.
                 Debug.WriteLine(exc.ToString());
+                throw;
             }
         }
 
@@ -527,9 +527,8 @@ namespace Ralnevan.Communication
                 t.Execute(_port);
                 if (t.Success)
                 {
-                    // -1 means the reply could not be read as a number, and a timeout gives -1 as
-                    // well. A failed transaction without a timeout returns 0, which looks the same
-                    // as a full device.
+                    // -1 means the reply could not be read as a number; a timeout or a failed
+                    // transaction gives -1 as well.
                     if (!int.TryParse(t.Reply.Trim(), out free))
                     {
                         Debug.WriteLine(string.Format("Free( {0} ) - reply: {1}", path, t.Reply));
@@ -537,7 +536,10 @@ namespace Ralnevan.Communication
                     }
                 }
                 else if (t.Exception != null)
+                {
                     Debug.WriteLine("t.Exception: " + t.Exception.Message + "\r\nStackTrace: " + t.Exception.StackTrace);
+                    return -1;
+                }
             }
             catch (System.TimeoutException ex)
             {

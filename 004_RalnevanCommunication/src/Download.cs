@@ -82,8 +82,8 @@ namespace Ralnevan.Communication
                         Transaction getFileLengthTxn = new Transaction(new Message(Message.enumCommand.cmdLuaExecute, new GetFileInfo(string.Format("'{0}'", EscapeLuaString(remote))).ToString()));
                         getFileLengthTxn.Execute(_port);
                     
-                        // If the size query fails without an exception, fileLength stays 0, so no
-                        // reads are queued and only the open and close commands are sent.
+                        // A failed size query throws the transaction's error, so no empty local
+                        // file is written.
                         if (getFileLengthTxn.Success)
                         {
                             string reply = getFileLengthTxn.Reply;
@@ -96,6 +96,8 @@ namespace Ralnevan.Communication
                             // reply.
                             fileLength = int.Parse(m.Groups[3].Value);
                         }
+                        else
+                            throw getFileLengthTxn.Exception;
                     }
 
                     watch2.Stop();

@@ -14,7 +14,8 @@ namespace Ralnevan.Communication.Ports
         public bool LoggingEnabled { get { return _loggingEnabled; } set { _loggingEnabled = value; } }
         bool _loggingEnabled = false;
 
-        public void LogMessage(string text)    { if (_loggingEnabled) _log.Add(text); }
+        // Locked, as data can arrive on an event thread while the caller sends.
+        public void LogMessage(string text)    { if (_loggingEnabled) lock (_log) _log.Add(text); }
         public string WriteLog() 
         { 
             StringBuilder sb = new StringBuilder();

@@ -18,6 +18,8 @@ namespace Ralnevan.Communication.Ports
         #endregion
 
 
+        // Synchronized, so that ports opened at once on first use share one broker.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static PortEventManager GetInstance()
         {
             if (_instance == null)

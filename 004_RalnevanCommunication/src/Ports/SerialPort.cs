@@ -349,7 +349,7 @@ namespace Ralnevan.Communication.Ports
 		{
 			this._port.Write(buffer, offset, count);
 			byte[] shortBuffer = new byte[_logDataMaxLength];
-			Buffer.BlockCopy(buffer, 0, shortBuffer, 0, buffer.Length > _logDataMaxLength ? _logDataMaxLength : buffer.Length);
+			Buffer.BlockCopy(buffer, offset, shortBuffer, 0, count > _logDataMaxLength ? _logDataMaxLength : count);
 
 			string shortData = Encoding.ASCII.GetString(shortBuffer);
 			this.LogMessage(string.Format("#{0} {1} Write binary={2}.", this._portName, DateTime.Now, string.Format("<START({1})>{0}<END>", shortData, count.ToString())));
@@ -371,8 +371,8 @@ namespace Ralnevan.Communication.Ports
 		internal int Read(byte[] buffer, int offset, int count)
 		{
 			int readCount = this._port.Read(buffer, offset, count);
-			string shortData = Encoding.ASCII.GetString(buffer);
-			this.LogMessage(string.Format("#{0} {1} Read data binary={2}.", this._portName, DateTime.Now, string.Format("<START({1})>{0}<END>", shortData, count.ToString())));
+			string shortData = Encoding.ASCII.GetString(buffer, offset, readCount);
+			this.LogMessage(string.Format("#{0} {1} Read data binary={2}.", this._portName, DateTime.Now, string.Format("<START({1})>{0}<END>", shortData, readCount.ToString())));
 
 			return readCount;
 		}
@@ -401,9 +401,11 @@ namespace Ralnevan.Communication.Ports
 
 		public void Send(string data)
 		{
-			// While we can't send the complete data, then wait
-			while (_port.BytesToWrite + data.Length >= _port.WriteBufferSize)
+			// While we can't send the complete data, then wait in 50 ms steps; once the buffer is
+			// empty the data is written whatever its length.
+			while (_port.BytesToWrite > 0 && _port.BytesToWrite + data.Length >= _port.WriteBufferSize)
 			{
+				System.Threading.Thread.Sleep(50);
 				this.LogMessage(string.Format("#{0} {1} Send string waitloop.", this._portName, DateTime.Now));
 			}
 
@@ -458,9 +460,9 @@ namespace Ralnevan.Communication.Ports
 		}
 
 		/// <summary>
-		/// System.IO.Ports raises this on a secondary thread. Only Chars events are handled, and
-		/// exactly the bytes counted at event time are read. Exceptions go to debug output and are
-		/// not rethrown.
+		/// System.IO.Ports raises this on a secondary thread. Only Chars events are handled; up to
+		/// the bytes counted at event time are read, and only those read are passed on. Exceptions
+		/// go to debug output and are not rethrown.
 		/// </summary>
 		private void _port_DataReceived(object sender, SerialDataReceivedEventArgs e)
 		{
@@ -474,6 +476,7 @@ namespace Ralnevan.Communication.Ports
 						byte[] readData = new byte[bytesToRead];
 						this.LogMessage(string.Format("#{0} {1} Receive event fired (see following read for data).", this._portName, DateTime.Now));
 						int readCount = this._port.Read(readData, 0, bytesToRead);
+						Array.Resize(ref readData, readCount);
 						// A client that holds the lock receives the data alone; DataReceived
 						// subscribers get nothing meanwhile.
 						if (base._exclusiveClient == null)

@@ -23,12 +23,12 @@ namespace Ralnevan.Communication.Ports
 		public TcpPort(string host, int port): base()
 		{
 		    IPHostEntry ipHostEntry;
-		    // A literal address is used as is. Otherwise the first DNS result is taken, and
-		    // resolution failures throw from the constructor.
+		    // A literal address is used as is. Otherwise the first IPv4 DNS result is taken, as
+		    // the socket is IPv4, and resolution failures throw from the constructor.
 		    if (!IPAddress.TryParse(host, out this._hostIp))
 		    {
 		        ipHostEntry = Dns.GetHostEntry(host);
-		        this._hostIp = ipHostEntry.AddressList[0];
+		        this._hostIp = ipHostEntry.AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
 		    }
 
 		    // Only negative values fall back to 9100; zero is kept.
@@ -166,8 +166,8 @@ namespace Ralnevan.Communication.Ports
         }
 
 		/// <summary>
-		/// A zero count delivers nothing. Receiving is re-armed only while the socket reports
-		/// connected. Exceptions go to debug output, and that ends the receive loop.
+		/// A zero count, the peer closing the connection, delivers nothing and ends the receive
+		/// loop. Exceptions go to debug output, and that ends the receive loop too.
 		/// </summary>
 		private void ReceiveCallback(IAsyncResult ar)
 		{
@@ -190,7 +190,7 @@ namespace Ralnevan.Communication.Ports
 						this._exclusiveClient.DataRecived_callback(this, new DataReceiveEventArgs(readData));
 				}
 
-				if (this._socket.Connected)
+				if (count > 0 && this._socket.Connected)
 					this._receiveAsyncResult = this._socket.BeginReceive(state.Buffer, 0, state.Buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
 			}
 			catch (Exception ex)
@@ -218,7 +218,9 @@ namespace Ralnevan.Communication.Ports
 		{
 			try
 			{
-				// Reset the event.
+				// A fresh event; the previous one is released.
+				if (this._sendCompleted != null)
+					this._sendCompleted.Close();
 				this._sendCompleted = new ManualResetEvent(false);
 
 				AsyncState stateSend = new AsyncState(this._socket, data);

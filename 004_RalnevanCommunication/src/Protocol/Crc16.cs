@@ -9,8 +9,8 @@ namespace Ralnevan.Communication.Protocol
     public class Crc16
     {
 
-        // Порождающий полином CRC16/CCITT.
-        private const UInt16 polynomial = 0x1021;
+        // Порождающий полином CRC16/CCITT (0x1021) в отражённой записи, как того требует сдвиг вправо.
+        private const UInt16 polynomial = 0x8408;
 
         // Таблица генератора контрольной суммы.
         private UInt16[] table = new UInt16[256];
@@ -20,7 +20,7 @@ namespace Ralnevan.Communication.Protocol
         /// </summary>
         public Crc16() {
             // Each entry is the CRC of the single byte i, processed low bit first: eight right
-            // shifts, XOR-ing the polynomial whenever the low bit of value ^ temp is set.
+            // shifts, XOR-ing the reflected polynomial whenever the low bit of value ^ temp is set.
             UInt16 value;
             UInt16 temp;
             // Генерируем таблицу.

@@ -389,7 +389,9 @@ namespace Ralnevan.Communication.Protocol
                 dataLen = data.Length;
 
             // The {1:d3} format pads the length to three digits, e.g. 5 gives "005". A length over
-            // 999 would widen the field and break the frame, so callers must respect DATA_MAX_LEN.
+            // 999 would widen the field and break the frame, so it is refused.
+            if (dataLen > 999)
+                throw new ArgumentException("Data exceeds max length");
             frame.AddRange(Encoding.UTF8.GetBytes(string.Format("#!{0}{1:d3}", command, dataLen)));
 
             if (data != null)

@@ -103,7 +103,7 @@ namespace Ralnevan.Communication.Protocol
             try
             {
                 // The lock keeps other transactions off the port until UnLock in finally. If Lock
-                // throws, guid stays Guid.Empty.
+                // throws, guid stays Guid.Empty and there is nothing to unlock.
                 guid = port.Lock(this);
                 using (PortOpenHelper poh = new PortOpenHelper(port))
                 {
@@ -127,8 +127,11 @@ namespace Ralnevan.Communication.Protocol
             }
             finally
             {
-                port.UnLock(guid);
-                _replyNotification.Close();
+                if (guid != Guid.Empty)
+                    port.UnLock(guid);
+                // Null when opening the port failed before the event was created.
+                if (_replyNotification != null)
+                    _replyNotification.Close();
             }
         }
         #endregion
@@ -172,11 +175,11 @@ namespace Ralnevan.Communication.Protocol
                         int count = (enctype != Message.enumCommand.cmdLuaExecuteExt) ?
                         int.Parse(match.Groups[2].Value) : int.Parse(match.Groups[2].Value, System.Globalization.NumberStyles.HexNumber);
                             
-                        // The frame must total count + 11 bytes. A shorter buffer returns here and
-                        // is analysed again once more data has come into _receivedBytes. Example:
-                        // header "#!XX012" needs 23 bytes; for cmdLuaExecuteExt, "012" is hex 18,
-                        // so 29 bytes.
-                        if (count > 0 && count != ((byte[])data).Length - 11)
+                        // The frame, from its header on, must total count + 11 bytes; bytes before
+                        // the header are skipped. A shorter buffer returns here and is analysed
+                        // again once more data has come into _receivedBytes. Example: header
+                        // "#!XX012" needs 23 bytes; for cmdLuaExecuteExt, "012" is hex 18, so 29.
+                        if (count > 0 && count != ((byte[])data).Length - match.Index - 11)
                             return;
                             
                         int crc = 0;
@@ -196,11 +199,11 @@ namespace Ralnevan.Communication.Protocol
 
                             // Group 2 must run to the end of the buffer. Otherwise the method
                             // returns and waits for the next chunk.
-                            if (count == ((byte[])data).Length - m.Groups[2].Index)
+                            if (count == ((byte[])data).Length - match.Index - m.Groups[2].Index)
                             {
                                 int bytesFinished = m.Groups[2].Value.Length;
                                 int bytesRemained = count - bytesFinished;
-                                int forIndex = m.Groups[2].Index;
+                                int forIndex = match.Index + m.Groups[2].Index;
 
                                 if (m.Groups.Count > 1)
                                     crc = int.Parse(m.Groups[1].Value, System.Globalization.NumberStyles.HexNumber);
@@ -221,7 +224,7 @@ namespace Ralnevan.Communication.Protocol
                                             byte[] payload = new byte[lenReqRead];
                                             if (m.Groups.Count > 3)
                                             {
-                                                int start_index = m.Groups[3].Index;
+                                                int start_index = match.Index + m.Groups[3].Index;
                                                 lock (_receivedBytes)
                                                 {
                                                     Buffer.BlockCopy(((byte[])data), start_index, payload, 0, lenReqRead);    
