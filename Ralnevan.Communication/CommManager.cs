@@ -24,12 +24,12 @@ namespace Ralnevan.Communication
         {
             _received = new List<byte[]>();
             _port = port;
-            _port.DataReceived += _port_DataRecived;
+            _port.DataReceived += _port_DataReceived;
         }
 
         public IPort PortObject { get { return _port; } }
 
-        private void _port_DataRecived(object sender, DataReceiveEventArgs e)
+        private void _port_DataReceived(object sender, DataReceiveEventArgs e)
         {
             _received.Add(e.Data);
         }
@@ -310,9 +310,9 @@ namespace Ralnevan.Communication
         /// </summary>
         /// <param name="user">User name</param>
         /// <param name="password">User password</param>
-        /// <param name="passwordChallagedCallback">Called if password is needed</param>
+        /// <param name="passwordChallengeCallback">Called if password is needed</param>
         [Obsolete("Change to call static impl")]
-        public void ChangeUser(string user, string password, PasswordChallengeDelegate passwordChallagedCallback)
+        public void ChangeUser(string user, string password, PasswordChallengeDelegate passwordChallengeCallback)
         {
             if (string.IsNullOrEmpty(user))
                 throw new ArgumentException("User must contain a user name.");
@@ -334,12 +334,12 @@ namespace Ralnevan.Communication
                         return;
                     default:
                         //he used PIN only for login.
-                        if (passwordChallagedCallback == null)
+                        if (passwordChallengeCallback == null)
                             throw new CommunicationException("Missing password challenge callback.");
 
                         // password may be null here when the callback handles the challenge alone.
                         // The callback's response is sent back unchanged.
-                        string response = passwordChallagedCallback(password, obj.ToString());
+                        string response = passwordChallengeCallback(password, obj.ToString());
 
                         t = new Transaction(Message.CommandReplyChallenge(response));
                         t.Execute(_port);
@@ -361,8 +361,8 @@ namespace Ralnevan.Communication
         /// <param name="port">Port to communicate with the printer</param>
         /// <param name="user">User name</param>
         /// <param name="password">User password</param>
-        /// <param name="passwordChallagedCallback">Called if password is needed</param>
-        public static void ChangeUser(IPort port, string user, string password, PasswordChallengeDelegate passwordChallagedCallback)
+        /// <param name="passwordChallengeCallback">Called if password is needed</param>
+        public static void ChangeUser(IPort port, string user, string password, PasswordChallengeDelegate passwordChallengeCallback)
         {
             if (string.IsNullOrEmpty(user))
                 throw new ArgumentException("User must contain a user name.");
@@ -383,10 +383,10 @@ namespace Ralnevan.Communication
                         return;
                     default:
                         //he used PIN only for login.
-                        if (passwordChallagedCallback == null)
+                        if (passwordChallengeCallback == null)
                             throw new CommunicationException("Missing password challenge callback.");
 
-                        string response = passwordChallagedCallback(password, obj.ToString());
+                        string response = passwordChallengeCallback(password, obj.ToString());
 
                         t = new Transaction(Message.CommandReplyChallenge(response));
                         t.Execute(port);

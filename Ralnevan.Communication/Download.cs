@@ -60,8 +60,8 @@ namespace Ralnevan.Communication
         private int DownloadFile(string local, string remote, IPort port,
             CommManager.ProgressCallback progressCallback, CommManager.ErrorCallback errorCallback)
         {
-            int bitsTransfered = 0;
-            var lbStop = false;
+            int bytesTransferred = 0;
+            var cancel = false;
 
             var watch = new Stopwatch();
 
@@ -74,8 +74,8 @@ namespace Ralnevan.Communication
 
                 using (PortOpenHelper openPort = new PortOpenHelper(port))
                 {
-                    Stopwatch watch2 = new Stopwatch();
-                    watch2.Start();
+                    Stopwatch lengthWatch = new Stopwatch();
+                    lengthWatch.Start();
 
                     int fileLength = 0;
                     {   // Get file length
@@ -100,12 +100,12 @@ namespace Ralnevan.Communication
                             throw getFileLengthTxn.Exception;
                     }
 
-                    watch2.Stop();
-                    Debug.WriteLine(watch2.ElapsedMilliseconds);
+                    lengthWatch.Stop();
+                    Debug.WriteLine(lengthWatch.ElapsedMilliseconds);
 
                     // If there is a progress call back report the file length as a negative number of bytes
                     if (progressCallback != null)
-                        progressCallback(fileLength * -1, ref lbStop);
+                        progressCallback(fileLength * -1, ref cancel);
 
                     // Queue transactions
                     // Open
@@ -142,9 +142,8 @@ namespace Ralnevan.Communication
                                 {
                                     byte[] buf = t.ReplyBytes;
                                     fs.Write(buf, 0, buf.Length);
-                                    // Despite the name, this counts bytes. The rate calculation
-                                    // below multiplies by 8 to get bits.
-                                    bitsTransfered += buf.Length;
+                                    // The rate calculation below multiplies by 8 to get bits.
+                                    bytesTransferred += buf.Length;
                                 }
                             }
                             else
@@ -157,11 +156,11 @@ namespace Ralnevan.Communication
                             // If there is a progress call back report number of bytes
                             if (progressCallback != null)
                             {
-                                progressCallback(bitsTransfered, ref lbStop);
+                                progressCallback(bytesTransferred, ref cancel);
                             }
 
                             // handle break
-                            if (lbStop)
+                            if (cancel)
                                 throw new System.ApplicationException("User break");
                         }
                     }                        
@@ -185,7 +184,7 @@ namespace Ralnevan.Communication
             }
             int rate = 0;
             if (watch.ElapsedMilliseconds > 0)
-                rate = (int)((bitsTransfered * 8) / watch.ElapsedMilliseconds);
+                rate = (int)((bytesTransferred * 8) / watch.ElapsedMilliseconds);
             return rate;
         }
     }

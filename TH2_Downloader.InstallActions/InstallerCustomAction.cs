@@ -52,17 +52,17 @@ namespace TH2_Downloader.InstallActions
             InstallContext cc = this.Context;
             StringBuilder sb = new StringBuilder();
 
-            string asmihsPath = cc.Parameters["assemblypath"];
+            string assemblyFolder = cc.Parameters["assemblypath"];
             // Keeps the folder of the installed assembly. If the path has no separator,
             // LastIndexOf gives -1 and Substring throws outside the try, so the error reaches the
             // installer instead of the log.
-            asmihsPath = asmihsPath.Substring(0, asmihsPath.LastIndexOf(Path.DirectorySeparatorChar));
-            string inf = Path.Combine(asmihsPath, @"USB Driver\th2usbserial.inf");
+            assemblyFolder = assemblyFolder.Substring(0, assemblyFolder.LastIndexOf(Path.DirectorySeparatorChar));
+            string inf = Path.Combine(assemblyFolder, @"USB Driver\th2usbserial.inf");
 
             try
             {
                 // Without the inf file, DIFxAPI is never called.
-                if (!File.Exists(inf)) { sb.AppendLine("The inf file was not found at '" + inf + "'"); WriteLog(asmihsPath, sb.ToString()); return; }
+                if (!File.Exists(inf)) { sb.AppendLine("The inf file was not found at '" + inf + "'"); WriteLog(assemblyFolder, sb.ToString()); return; }
 
                 SetDifxLogCallback(_DIFxLogCallback, IntPtr.Zero);
                 bool need_reboot = false;
@@ -81,16 +81,16 @@ namespace TH2_Downloader.InstallActions
                 {
                     sb.AppendLine(@"DIFxAPI - DriverPackageInstall failed. Tying DPInst... (64-bit)");
                     // Quotes are needed because the folder name contains a space.
-                    Process.Start(Path.Combine(asmihsPath, @"USB Driver\dpinst.exe"), @"/q /sa /sw /PATH """ + Path.Combine(asmihsPath, @"USB Driver") + @"""");
+                    Process.Start(Path.Combine(assemblyFolder, @"USB Driver\dpinst.exe"), @"/q /sa /sw /PATH """ + Path.Combine(assemblyFolder, @"USB Driver") + @"""");
                     sb.AppendLine(@"Done!");
                 }
 
-                WriteLog(asmihsPath, sb.ToString());
+                WriteLog(assemblyFolder, sb.ToString());
             }
             catch(Exception ex)
             {
                 sb.AppendLine("\r\n" + ex.Message + "\r\n\r\n" + ex.StackTrace); 
-                WriteLog(asmihsPath, sb.ToString());
+                WriteLog(assemblyFolder, sb.ToString());
             }
         }
 
@@ -100,20 +100,20 @@ namespace TH2_Downloader.InstallActions
         /// </summary>
         public static void DIFLogCallbackFunc(DIFXAPI_LOG EventType, Int32 ErrorCode, String EventDescription, IntPtr CallbackContext)
         {
-            string x = "";
+            string line = "";
             switch (EventType)
             {
                 case DIFXAPI_LOG.DIFXAPI_SUCCESS:
-                    x = string.Format("SUCCESS: {0}. Error code: {1}", EventDescription, ErrorCode); break;
+                    line = string.Format("SUCCESS: {0}. Error code: {1}", EventDescription, ErrorCode); break;
                 case DIFXAPI_LOG.DIFXAPI_INFO:
-                    x = string.Format("INFO: {0}. Error code: {1}", EventDescription, ErrorCode); break;
+                    line = string.Format("INFO: {0}. Error code: {1}", EventDescription, ErrorCode); break;
                 case DIFXAPI_LOG.DIFXAPI_WARNING:
-                    x = string.Format("WARNING: {0}. Error code: {1}", EventDescription, ErrorCode); break;
+                    line = string.Format("WARNING: {0}. Error code: {1}", EventDescription, ErrorCode); break;
                 case DIFXAPI_LOG.DIFXAPI_ERROR:
-                    x = string.Format("ERROR: {0}. Error code: {1}", EventDescription, ErrorCode); break;
+                    line = string.Format("ERROR: {0}. Error code: {1}", EventDescription, ErrorCode); break;
             }
-            x += "\r\n";
-            _DIFxLog += x;
+            line += "\r\n";
+            _DIFxLog += line;
         }
 
         private void WriteLog(string path, string text)

@@ -94,11 +94,11 @@ namespace Ralnevan.Communication.Ports
                         break;
                     case enumPortType.PortTypeNetworked:
                         string hostname = null;
-                        int port_ = 0;
+                        int portNumber = 0;
                         // Uses the host and port from the connection string when they can be
                         // parsed; otherwise the whole string is passed to TcpPort.
-                        if (TcpPort.TryParseConnectionString(connStr, out hostname, out port_))
-                            port = new TcpPort(hostname, port_);
+                        if (TcpPort.TryParseConnectionString(connStr, out hostname, out portNumber))
+                            port = new TcpPort(hostname, portNumber);
                         else
                             port = new TcpPort(connStr);
                         break;

@@ -77,7 +77,7 @@ namespace Ralnevan.Communication.Ports
 			string[] arPortNames = new string[0];
 			try
 			{
-				arPortNames = GetAllDeviceClasses().ToArray();
+				arPortNames = GetPrinterPortNames().ToArray();
 			}
 			catch (Exception)
 			{
@@ -91,7 +91,7 @@ namespace Ralnevan.Communication.Ports
 		/// USB prefixes. The COM name is taken from the friendly name and returned in lower case,
 		/// e.g. "Device (COM7)" gives "com7".
 		/// </summary>
-		private static List<string> GetAllDeviceClasses()
+		private static List<string> GetPrinterPortNames()
 		{
 
 			int deviceEnumRet;

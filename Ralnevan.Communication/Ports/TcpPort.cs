@@ -94,8 +94,8 @@ namespace Ralnevan.Communication.Ports
 				// Exactly one receive is kept outstanding. Each callback re-arms it with the same
 				// 2048-byte buffer.
 				this._receiveBuffer = new List<byte>();
-                AsyncState assyncState = new AsyncState(this._socket);
-				this._receiveAsyncResult = this._socket.BeginReceive(assyncState.Buffer, 0, assyncState.Buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), assyncState);
+                AsyncState asyncState = new AsyncState(this._socket);
+				this._receiveAsyncResult = this._socket.BeginReceive(asyncState.Buffer, 0, asyncState.Buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), asyncState);
 				PortEventManager.GetInstance().OnAfterPortOpen(this, new EventArgs());
 			}
 			catch (Exception ex)

@@ -167,12 +167,12 @@ namespace Ralnevan.Communication.Protocol
                     Match match = Regex.Match(buf, @"#!([A-Z]{2})([0-9A-F]{3})", RegexOptions.Singleline);
                     if(match.Success)
                     {
-                        string co = match.Groups[1].Value;
-                        Message.enumCommand enctype = Message.TranslateCmd(co);
+                        string commandId = match.Groups[1].Value;
+                        Message.enumCommand command = Message.TranslateCmd(commandId);
                         // The length is decimal for every command except cmdLuaExecuteExt, which
                         // uses hex. The regex also admits A-F, and such a digit makes int.Parse
                         // throw, which the catch below only logs.
-                        int count = (enctype != Message.enumCommand.cmdLuaExecuteExt) ?
+                        int count = (command != Message.enumCommand.cmdLuaExecuteExt) ?
                         int.Parse(match.Groups[2].Value) : int.Parse(match.Groups[2].Value, System.Globalization.NumberStyles.HexNumber);
                             
                         // The frame, from its header on, must total count + 11 bytes; bytes before
@@ -203,7 +203,7 @@ namespace Ralnevan.Communication.Protocol
                             {
                                 int bytesFinished = m.Groups[2].Value.Length;
                                 int bytesRemained = count - bytesFinished;
-                                int forIndex = match.Index + m.Groups[2].Index;
+                                int payloadIndex = match.Index + m.Groups[2].Index;
 
                                 if (m.Groups.Count > 1)
                                     crc = int.Parse(m.Groups[1].Value, System.Globalization.NumberStyles.HexNumber);
@@ -213,7 +213,7 @@ namespace Ralnevan.Communication.Protocol
                                     // Rechecked because the finally in Execute may close the
                                     // handle after a timeout while this analysis is still running.
                                     if (_replyNotification.SafeWaitHandle.IsClosed) return;
-                                    switch (enctype)
+                                    switch (command)
                                     {
                                         case Message.enumCommand.cmdFileRead:
                                             // Group 2 holds the decimal payload length. The raw
@@ -231,7 +231,7 @@ namespace Ralnevan.Communication.Protocol
                                                 }
                                                 _replyBytes = payload;
                                                 _reply = m.Groups[3].Value;
-                                                _replyCmd = Message.TranslateCmd(co);
+                                                _replyCmd = Message.TranslateCmd(commandId);
                                                 _replyCrc = crc;
                                                 _success = true;
                                                 _replyNotification.Set();
@@ -246,15 +246,15 @@ namespace Ralnevan.Communication.Protocol
                                                 // 10, group 10 chars gives bytesRemained 0 and a
                                                 // 10-char substring.
                                                 _reply = m.Groups[2].Value.Substring(0, (count - bytesRemained));
-                                                int bytesLeft = ((byte[])data).Length - forIndex;
+                                                int bytesLeft = ((byte[])data).Length - payloadIndex;
                                                 byte[] responsePayload = new byte[bytesLeft];
                                                 lock (_receivedBytes)
                                                 {
-                                                    Buffer.BlockCopy(((byte[])data), forIndex, responsePayload, 0, bytesLeft);
+                                                    Buffer.BlockCopy(((byte[])data), payloadIndex, responsePayload, 0, bytesLeft);
                                                     
                                                 }
                                                 _replyBytes = responsePayload;
-                                                _replyCmd = Message.TranslateCmd(co);
+                                                _replyCmd = Message.TranslateCmd(commandId);
                                                 _replyCrc = crc;
                                                 _success = true;
                                                 _replyNotification.Set();
@@ -265,15 +265,15 @@ namespace Ralnevan.Communication.Protocol
                                             if (m.Groups[2].Length >= count - bytesRemained)
                                             {
                                                 _reply = m.Groups[2].Value.Substring(0, (count - bytesRemained));
-                                                int bytesLeft = ((byte[])data).Length - forIndex;
+                                                int bytesLeft = ((byte[])data).Length - payloadIndex;
                                                 byte[] responsePayload = new byte[bytesLeft];
                                                 lock (_receivedBytes)
                                                 {
-                                                    Buffer.BlockCopy(((byte[])data), forIndex, responsePayload, 0, bytesLeft);
+                                                    Buffer.BlockCopy(((byte[])data), payloadIndex, responsePayload, 0, bytesLeft);
                                                     
                                                 }
                                                 _replyBytes = responsePayload;
-                                                _replyCmd = Message.TranslateCmd(co);
+                                                _replyCmd = Message.TranslateCmd(commandId);
                                                 _replyCrc = crc;
                                                 _success = true;
                                                 _replyNotification.Set();
@@ -304,7 +304,7 @@ namespace Ralnevan.Communication.Protocol
 
                                 // Groups.Count includes group 0, so 3 means two captures. Only the
                                 // "US" command takes its text from group 2.
-                                if (m2.Groups.Count == 3 && co == "US")
+                                if (m2.Groups.Count == 3 && commandId == "US")
                                 {
                                     errMsg = m2.Groups[2].Value;
                                 }

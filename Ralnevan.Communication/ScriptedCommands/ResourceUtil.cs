@@ -61,10 +61,10 @@ namespace Ralnevan.Communication.ScriptedCommands
         /// <exception cref="System.ArgumentNullException"><paramref name="regexNamePattern"/> is null.</exception>
         /// <exception cref="System.ArgumentException"><paramref name="regexNamePattern"/> is not a
         /// valid regular expression pattern.</exception>
-        public static string[] SearchEmbeddedResourceName(Assembly assenbly, string regexNamePattern, int num)
+        public static string[] SearchEmbeddedResourceName(Assembly assembly, string regexNamePattern, int num)
         {
             // Get names of all embedded resources.
-            var resourceNames = GetEmbeddedResourceNames(assenbly);
+            var resourceNames = GetEmbeddedResourceNames(assembly);
             List<string> targetNames = new List<string>();
             foreach (var name in resourceNames)
             {

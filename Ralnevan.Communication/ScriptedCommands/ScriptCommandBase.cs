@@ -30,7 +30,7 @@ namespace Ralnevan.Communication.ScriptedCommands
                 string commandText = StripLines(ResourceUtil.GetTextEmbeddedResource(names[0]), @"^\w*--.*$");
 
                 string funcName = null;
-                string[] args2 = null;
+                string[] paramNames = null;
 
                 // Only the first function declared with at least one parameter is used; a script
                 // without one throws ArgumentException.
@@ -38,11 +38,11 @@ namespace Ralnevan.Communication.ScriptedCommands
                 if (m.Success)
                 {
                     funcName = m.Groups[1].Value;
-                    args2 = SplitArgs(m.Groups[2].Value);
+                    paramNames = SplitArgs(m.Groups[2].Value);
 
-                    // The declared parameter names in args2 are not used in the call, so the
+                    // The declared parameter names in paramNames are not used in the call, so the
                     // arguments are passed only by position.
-                    script = string.Format("{0}\n{1}\n", commandText, CreateCall(funcName, args2, args));
+                    script = string.Format("{0}\n{1}\n", commandText, CreateCall(funcName, paramNames, args));
                 }
                 else
                     throw new System.ArgumentException();
