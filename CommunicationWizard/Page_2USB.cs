@@ -34,7 +34,6 @@ namespace CommunicationWizard
 		private void Page_2USB_SetActive(object sender, System.ComponentModel.CancelEventArgs e)
 		{
             SetWizardButtons(WizardButtons.Back | WizardButtons.Next);
-            WizardManager wizardManager = (WizardManager)((Ralnevan.Wizard.Base.WizardPage)sender).WizardManager;
 			// The port list is rebuilt every time this page becomes active, so ports that appear
 			// after going Back and returning are listed.
 			UpdatePrinterList();
@@ -67,7 +66,7 @@ namespace CommunicationWizard
 				SetWizardButtons(WizardButtons.Back | WizardButtons.Next);
 			foreach(string cp in theseComPorts) 
 			{
-				cmbAvailablePorts.Items.Add((object)cp);
+				cmbAvailablePorts.Items.Add(cp);
 			}
 			// The first port is preselected so that Next always takes a real port name, for
 			// example "COM3", and never an empty selection.

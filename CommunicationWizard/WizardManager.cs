@@ -45,13 +45,11 @@ namespace CommunicationWizard
 
 			Pages.Add(new Page_1());
 
-			Page_2USB p2USB = new Page_2USB();
-			Pages.Add(p2USB);
+			Pages.Add(new Page_2USB());
 
 			Pages.Add(new Page_2LAN());
 
-			Page_3 p3 = new Page_3();
-			Pages.Add( p3 );
+			Pages.Add(new Page_3());
 		}
 
         public new void Show(Form parent)

@@ -297,7 +297,7 @@ namespace Ralnevan.Communication
             // speed at 0.
             try { speed = (sendLength * 8) / ((int)watch.ElapsedMilliseconds); }
             catch { }
-            return (int)(speed);
+            return speed;
         }
         
         public void ChangeUser(string user)
@@ -321,10 +321,9 @@ namespace Ralnevan.Communication
             t.Execute(_port);
             if (t.Success)
             {
-                object obj = t.Reply;
                 // These known role names, or an empty reply, mean no password is needed. Any other
                 // reply is treated as the challenge value and passed to the callback as the salt.
-                switch ((string)obj) // do not use 'System.Convert.ToInt32(obj)' because we don't know type encode inside 'obj'
+                switch (t.Reply)
                 {
                     case null:
                     case "":
@@ -339,7 +338,7 @@ namespace Ralnevan.Communication
 
                         // password may be null here when the callback handles the challenge alone.
                         // The callback's response is sent back unchanged.
-                        string response = passwordChallengeCallback(password, obj.ToString());
+                        string response = passwordChallengeCallback(password, t.Reply);
 
                         t = new Transaction(Message.CommandReplyChallenge(response));
                         t.Execute(_port);
@@ -371,9 +370,8 @@ namespace Ralnevan.Communication
             t.Execute(port);
             if (t.Success)
             {
-                object obj = t.Reply;
                 // Same rules as the instance overload. Keep the two in step when changing either.
-                switch ((string)obj) // do not use 'System.Convert.ToInt32(obj)' because we don't know type encode inside 'obj'
+                switch (t.Reply)
                 {
                     case null:
                     case "":
@@ -386,7 +384,7 @@ namespace Ralnevan.Communication
                         if (passwordChallengeCallback == null)
                             throw new CommunicationException("Missing password challenge callback.");
 
-                        string response = passwordChallengeCallback(password, obj.ToString());
+                        string response = passwordChallengeCallback(password, t.Reply);
 
                         t = new Transaction(Message.CommandReplyChallenge(response));
                         t.Execute(port);

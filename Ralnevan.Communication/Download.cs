@@ -32,17 +32,17 @@ namespace Ralnevan.Communication
         public void Start()
         {
             // The transfer rate that is returned is not used; errors are passed on as exceptions.
-            int rate = DownloadFile(_localPath, _remotePath, _port, null, null);
+            DownloadFile(_localPath, _remotePath, _port, null, null);
         }
 
         public void Start(CommManager.ProgressCallback progressCallback)
         {
-            int rate = DownloadFile(_localPath, _remotePath, _port, progressCallback, null);
+            DownloadFile(_localPath, _remotePath, _port, progressCallback, null);
         }
 
         public void Start(CommManager.ProgressCallback progressCallback, CommManager.ErrorCallback errorCallback)
         {
-            int rate = DownloadFile(_localPath, _remotePath, _port, progressCallback, errorCallback);
+            DownloadFile(_localPath, _remotePath, _port, progressCallback, errorCallback);
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace Ralnevan.Communication
 
             try
             {
-                System.Collections.Generic.List<Transaction> transactions = new System.Collections.Generic.List<Transaction>();
+                List<Transaction> transactions = new List<Transaction>();
                 // One byte below the protocol maximum.
                 int maxReadNumOneTransfer = Message.DataMaxLength - 1;
 

@@ -78,12 +78,10 @@ namespace Ralnevan.Communication {
             try {
                 // The whole command list is built before the port is opened, so the file is read
                 // fully into memory first.
-                const Message.enumFileMode modeNew = Message.enumFileMode.Write_FileMode;
-
                 List<Transaction> transactions = new List<Transaction>();
 
                 // Команда открытия файла.
-                transactions.Add(new Transaction(Message.CommandFileOpen(remote, modeNew)));
+                transactions.Add(new Transaction(Message.CommandFileOpen(remote, Message.enumFileMode.Write_FileMode)));
 
                 // Число байт в пакете данных.
                 int length = Message.DataMaxLength;

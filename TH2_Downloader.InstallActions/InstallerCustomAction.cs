@@ -49,10 +49,9 @@ namespace TH2_Downloader.InstallActions
 
         private void InstallDriver()
         {
-            InstallContext cc = this.Context;
             StringBuilder sb = new StringBuilder();
 
-            string assemblyFolder = cc.Parameters["assemblypath"];
+            string assemblyFolder = Context.Parameters["assemblypath"];
             // Keeps the folder of the installed assembly. If the path has no separator,
             // LastIndexOf gives -1 and Substring throws outside the try, so the error reaches the
             // installer instead of the log.

@@ -88,7 +88,7 @@ namespace Ralnevan.Communication.Ports
                     this._socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     this._socket.Connect(this._hostIp, this._hostPort);
                 } else {
-                    this._socket = Ralnevan.Communication.Ports.TcpPort.ConnectToserver(new System.Net.IPEndPoint(this._hostIp, this._hostPort), this._connectTimeout);
+                    this._socket = ConnectToserver(new IPEndPoint(this._hostIp, this._hostPort), this._connectTimeout);
                 }
 
 				// Exactly one receive is kept outstanding. Each callback re-arms it with the same
@@ -121,7 +121,7 @@ namespace Ralnevan.Communication.Ports
             }
             catch (SocketException ex)
             {
-                if (ex.ErrorCode != 10035)		// 10035 == WSAEWOULDBLOCK
+                if (ex.SocketErrorCode != SocketError.WouldBlock)
                 {
                     socket.Close();
                     throw;
@@ -231,8 +231,7 @@ namespace Ralnevan.Communication.Ports
 
 				// If SendCallback fails, Set is never called, so the failure shows up here as the
 				// 10 s timeout.
-				bool flag = this._sendCompleted.WaitOne(10000, false);
-				if (!flag)
+				if (!this._sendCompleted.WaitOne(10000, false))
 				{
 					throw new CommunicationException("TCP socket send timeout.");
 				}

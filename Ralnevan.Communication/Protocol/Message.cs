@@ -112,7 +112,7 @@ namespace Ralnevan.Communication.Protocol
             List<byte> msg = new List<byte>();
             // The handle is written as plain decimal, so the prefix is one to two characters long,
             // "-1" or "0" to "99", and not a fixed width.
-            msg.AddRange(System.Text.Encoding.UTF8.GetBytes(string.Format("{0}", fileHandle.ToString())));
+            msg.AddRange(System.Text.Encoding.UTF8.GetBytes(fileHandle.ToString()));
             msg.AddRange(data);
 
             return new Message(enumCommand.cmdFileWrite, msg.ToArray());
@@ -143,7 +143,7 @@ namespace Ralnevan.Communication.Protocol
                 throw new ArgumentException("File handle must be -1 or 0-99");
 
             List<byte> data = new List<byte>();
-            data.AddRange(System.Text.Encoding.UTF8.GetBytes(string.Format("{0}", fileHandle.ToString())));
+            data.AddRange(System.Text.Encoding.UTF8.GetBytes(fileHandle.ToString()));
 
             return new Message(enumCommand.cmdFileClose, data.ToArray());
         }
@@ -406,7 +406,6 @@ namespace Ralnevan.Communication.Protocol
                         // The CRC covers only the data bytes and not the header, and it is sent as
                         // four uppercase hex digits.
                         crc16 = new Crc16().ComputeChecksum(data);
-                        byte[] crc16Bytes = new Crc16().ComputeChecksumBytes(data);
                     }
                     frame.AddRange(Encoding.UTF8.GetBytes(System.String.Format("{0:X4}", crc16)));
 

@@ -115,8 +115,7 @@ namespace Ralnevan.Communication.Protocol
                     bool waitSuccess = _replyNotification.WaitOne(timeoutMilliseconds, false);
                     if (!waitSuccess)
                     {
-                        TimeoutException te = new TimeoutException(_message.ToString());
-                        throw te;
+                        throw new TimeoutException(_message.ToString());
                     }
                 }
             }
@@ -156,14 +155,14 @@ namespace Ralnevan.Communication.Protocol
         /// <summary>Анализ возвращаемых данных</summary>
         /// <remarks>Данный метод вызывается каждый раз при поступлении на ком-порт чего-либо и анализирует поступившую информацию.</remarks>
         /// <param name="data">Данные порта</param>
-        private void ReceptionAnalysis(object data)
+        private void ReceptionAnalysis(byte[] data)
         {
             // Data arriving after completion or timeout finds the handle closed and is ignored.
             if (!_replyNotification.SafeWaitHandle.IsClosed)
             {
                 try
                 {
-                    string buf = Encoding.UTF8.GetString((byte[])data);
+                    string buf = Encoding.UTF8.GetString(data);
                     Match match = Regex.Match(buf, @"#!([A-Z]{2})([0-9A-F]{3})", RegexOptions.Singleline);
                     if(match.Success)
                     {
@@ -179,7 +178,7 @@ namespace Ralnevan.Communication.Protocol
                         // the header are skipped. A shorter buffer returns here and is analysed
                         // again once more data has come into _receivedBytes. Example: header
                         // "#!XX012" needs 23 bytes; for cmdLuaExecuteExt, "012" is hex 18, so 29.
-                        if (count > 0 && count != ((byte[])data).Length - match.Index - 11)
+                        if (count > 0 && count != data.Length - match.Index - 11)
                             return;
                             
                         int crc = 0;
@@ -199,7 +198,7 @@ namespace Ralnevan.Communication.Protocol
 
                             // Group 2 must run to the end of the buffer. Otherwise the method
                             // returns and waits for the next chunk.
-                            if (count == ((byte[])data).Length - match.Index - m.Groups[2].Index)
+                            if (count == data.Length - match.Index - m.Groups[2].Index)
                             {
                                 int bytesFinished = m.Groups[2].Value.Length;
                                 int bytesRemained = count - bytesFinished;
@@ -227,7 +226,7 @@ namespace Ralnevan.Communication.Protocol
                                                 int start_index = match.Index + m.Groups[3].Index;
                                                 lock (_receivedBytes)
                                                 {
-                                                    Buffer.BlockCopy(((byte[])data), start_index, payload, 0, lenReqRead);    
+                                                    Buffer.BlockCopy(data, start_index, payload, 0, lenReqRead);    
                                                 }
                                                 _replyBytes = payload;
                                                 _reply = m.Groups[3].Value;
@@ -246,11 +245,11 @@ namespace Ralnevan.Communication.Protocol
                                                 // 10, group 10 chars gives bytesRemained 0 and a
                                                 // 10-char substring.
                                                 _reply = m.Groups[2].Value.Substring(0, (count - bytesRemained));
-                                                int bytesLeft = ((byte[])data).Length - payloadIndex;
+                                                int bytesLeft = data.Length - payloadIndex;
                                                 byte[] responsePayload = new byte[bytesLeft];
                                                 lock (_receivedBytes)
                                                 {
-                                                    Buffer.BlockCopy(((byte[])data), payloadIndex, responsePayload, 0, bytesLeft);
+                                                    Buffer.BlockCopy(data, payloadIndex, responsePayload, 0, bytesLeft);
                                                     
                                                 }
                                                 _replyBytes = responsePayload;
@@ -265,11 +264,11 @@ namespace Ralnevan.Communication.Protocol
                                             if (m.Groups[2].Length >= count - bytesRemained)
                                             {
                                                 _reply = m.Groups[2].Value.Substring(0, (count - bytesRemained));
-                                                int bytesLeft = ((byte[])data).Length - payloadIndex;
+                                                int bytesLeft = data.Length - payloadIndex;
                                                 byte[] responsePayload = new byte[bytesLeft];
                                                 lock (_receivedBytes)
                                                 {
-                                                    Buffer.BlockCopy(((byte[])data), payloadIndex, responsePayload, 0, bytesLeft);
+                                                    Buffer.BlockCopy(data, payloadIndex, responsePayload, 0, bytesLeft);
                                                     
                                                 }
                                                 _replyBytes = responsePayload;
@@ -334,6 +333,6 @@ namespace Ralnevan.Communication.Protocol
             }
         }
         
-        private delegate void AnalyseDelegate(object data);
+        private delegate void AnalyseDelegate(byte[] data);
     }
 }
